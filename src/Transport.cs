@@ -200,7 +200,17 @@ namespace WB2FSupportTool
             he.BeginReceive(this.udpReceiveCallback, he);
         }
 
-        public void tcpSend(byte[] data) { this.tcpport.Send(data); }
+        public void tcpSend(byte[] data) {
+            try
+            {
+                this.tcpport.Send(data);
+            }
+            catch
+            {
+                // The peer may have closed the socket; report it as serialSend does.
+                Program.WritePortErrorAsync();
+            }
+        }
         public void udpSend(byte[] data) { this.udpport.Send(data, data.Length, this.udpremotehost, this.udpremoteport); }
         public void serialSend(byte[] data) {
             try
