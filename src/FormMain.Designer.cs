@@ -106,8 +106,8 @@ namespace WB2FSupportTool
             btnBlocks = MakeButton(tabManage, "Blocks", 385, 10, 120, btnBlocks_Click);
             btnGetImage = MakeButton(tabManage, "Get image", 10, 42, 120, btnGetImage_Click);
             btnGetFile = MakeButton(tabManage, "Get file", 135, 42, 120, btnGetFile_Click);
-            btnSaveTemp = MakeButton(tabManage, "Save image RAM", 260, 42, 120, btnCommand_Click, (int)Const.CMD.SAVEIMG);
-            btnSavePerm = MakeButton(tabManage, "Save image EEPROM", 385, 42, 120, btnCommand_Click, (int)Const.CMD.SAVEIMG2);
+            btnSaveTemp = MakeButton(tabManage, "Save to RAM", 260, 42, 120, btnCommand_Click, (int)Const.CMD.SAVEIMG);
+            btnSavePerm = MakeButton(tabManage, "Save to EEPROM", 385, 42, 120, btnCommand_Click, (int)Const.CMD.SAVEIMG2);
             btnFmtRam = MakeButton(tabManage, "Format RAM", 510, 10, 120, btnCommand_Click, (int)Const.CMD.MEMCWR);
             btnFmtRom = MakeButton(tabManage, "Format EEPROM", 510, 42, 120, btnCommand_Click, (int)Const.CMD.MEMEWR);
             lstEntries = new ListBox { Location = new Point(10, 80), Size = new Size(400, 420) };

@@ -1175,8 +1175,18 @@ namespace WB2FSupportTool
                 return;
             }
             StartImageTimer(name.ToUpper().EndsWith(".BMP"), 0);
-            SendCommand((int)Const.CMD.IGDIVA, true);
+            SendDivaStart();
             SendCommand((int)Const.CMD.IGDIVA2, true);
+        }
+
+        /// <summary>
+        /// IGDIVA with the span of tool setting 11001, in whole 256-byte steps and at least 256.
+        /// </summary>
+        private static void SendDivaStart()
+        {
+            int spn = (toolSettingData.GetIntData(11001) / 256) * 256;
+            mainForm.DivaSpn = (uint)Math.Max(256, spn);
+            SendCommand((int)Const.CMD.IGDIVA, true);
         }
 
         private static void StartFileTransfer(byte[] data, int cmd)
@@ -1194,7 +1204,7 @@ namespace WB2FSupportTool
                 fileCmd = cmd;
                 ArmWatchdog();
             }
-            SendCommand((int)Const.CMD.IGDIVA, true);
+            SendDivaStart();
             SendCommand(cmd, true);
         }
 

@@ -179,9 +179,9 @@ namespace ScannerStub
                     {
                         return "NG-02";
                     }
+                    // A source picked by iginf/gtainf/gtbinf stays; an image command replaces it.
                     divArmed = true;
                     divSpan = span;
-                    divSource = null;
                     divOffset = 0;
                     return "OK-00";
                 case "igdiva2":
