@@ -182,6 +182,7 @@ namespace WB2FSupportTool
             btnAutoDetect.Enabled = !open && Program.GetPortType() == (int)Const.PORTTYPE.SERIAL;
             btnAutoDetect.Text = auto ? "Stop detect" : "Auto detect";
             btnWrite.Enabled = open && !progressBar1.Visible && Program.settingData.isModified();
+            ucSetting.Enabled = open && !progressBar1.Visible;
             foreach (Control c in new Control[] { btnRead, btnTrgOn, btnTrgOff, btnVer, btnLot, btnLota, btnLots, btnTuneStop,
                 btnSend, btnCmdStop, btnBootStart, btnBootSend, btnBootEnd, btnDirT, btnDirP, btnSpace, btnBlocks,
                 btnGetImage, btnGetFile, btnSaveTemp, btnSavePerm, btnFmtRam, btnFmtRom })
