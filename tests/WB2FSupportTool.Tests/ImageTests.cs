@@ -11,7 +11,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Jobs 8 and 10: capture (single, divided), decode area select and confirm.
+    /// Jobs 8, 9 and 10: capture (single, continuous, divided), the panel's buttons, decode area.
     /// </summary>
     public class ImageTests : AppTest
     {
@@ -50,6 +50,56 @@ namespace WB2FSupportTool.Tests
             Capture();
             Assert.Contains("^sshot 05<0D><0A>", App.Monitor(true));
             Assert.Contains(App.Monitor(true), l => l.StartsWith("^ssimage1"));
+        }
+
+        [Fact]
+        public void ContinuousCaptureFollowsBrightnessUntilStopped()
+        {
+            App.Connect();
+            CheckBox cont = (CheckBox)App.Get(F.ucImage, "checkBox1");
+            string[] before = Directory.GetFiles(Program.monitordir);
+            try
+            {
+                App.Ui(() => cont.Checked = true);
+                Assert.True(App.WaitFor(() => Directory.GetFiles(Program.monitordir).Except(before).Count() >= 2), "no images");
+                App.Ui(() => F.trackBright.Value = 40);
+                Assert.True(App.WaitFor(() => App.Device.Memory[0x0B00] == 40), "brightness not sent");
+                string[] mid = Directory.GetFiles(Program.monitordir);
+                Assert.True(App.WaitFor(() => Directory.GetFiles(Program.monitordir).Except(mid).Any()), "no image after");
+                using (Bitmap b = new Bitmap(Directory.GetFiles(Program.monitordir).Except(mid).First()))
+                {
+                    Assert.True(b.GetPixel(10, 10).R < 60, "image not darker");
+                }
+            }
+            finally
+            {
+                App.Ui(() => cont.Checked = false);
+                Assert.True(App.WaitFor(() => !F.ImageContinueMode && !Program.IsScannarBusy()), "still capturing");
+                App.Ui(() => Program.scanner.ScommandSendByAddr(new ushort[] { 0x0B00 }, new byte[] { 128 }));
+                Assert.True(App.WaitFor(() => App.Device.Memory[0x0B00] == 128 && !Program.IsScannarBusy()));
+                App.Ui(() => F.ClearSendCompFlag());
+            }
+            int n = Directory.GetFiles(Program.monitordir).Length;
+            System.Threading.Thread.Sleep(1200);
+            Assert.Equal(n, Directory.GetFiles(Program.monitordir).Length);
+        }
+
+        [Fact]
+        public void PanelSavesClearsReloadsAndCopies()
+        {
+            App.Connect();
+            string file = Capture();
+            string target = Path.Combine(App.NewDir(), "copy.jpg");
+            App.Click(ImageButton("button1"));
+            App.FileDialog(target);
+            Assert.True(App.WaitFor(() => File.Exists(target)), "not saved");
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(target));
+            App.Click(ImageButton("button4"));
+            Assert.True(App.WaitFor(() => App.Get(F.ucImage, "monimage") == null), "not cleared");
+            App.Click(ImageButton("button6"));
+            Assert.True(App.WaitFor(() => App.Get(F.ucImage, "monimage") != null), "not reloaded");
+            App.Click(ImageButton("button5"));
+            Assert.Equal(Program.FindSentenceString(700000011), App.Message());
         }
 
         [Fact]

@@ -32,6 +32,22 @@ namespace WB2FSupportTool.Tests
         }
 
         [Fact]
+        public void BootLoaderStartShowsBootLine()
+        {
+            App.Connect();
+            try
+            {
+                App.Click(F.btnBootStart);
+                Assert.True(App.WaitFor(() => F.txtBoot.Text.Contains("BOOT")), "no boot line");
+                Assert.Contains("^info<0D><0A>", App.Monitor(true));
+            }
+            finally
+            {
+                App.Ui(() => Program.scanner.SerialSetFileSendMode(false));
+            }
+        }
+
+        [Fact]
         public void ReadShowsTableResultAndCorners()
         {
             App.Connect();
