@@ -202,7 +202,12 @@ namespace WB2FSupportTool
         public void AutoDetectNotify(bool ok, string text)
         {
             string line = string.Format("Auto detect {0}: {1}", text, ok ? "OK" : "NG");
-            Post(delegate { AddMonitorLine(line); });
+            if (IsHandleCreated && !IsDisposed)
+            {
+                // A try on a missing port fails at once: waiting for each line to show keeps the
+                // UI thread free for clicks such as Stop detect.
+                BeginInvoke((Action)delegate { AddMonitorLine(line); }).AsyncWaitHandle.WaitOne(1000);
+            }
         }
 
         public void AutoDetectEndNotify(bool ok)
@@ -211,8 +216,15 @@ namespace WB2FSupportTool
             {
                 UpdateToolSetting();
                 UpdateButtons();
-                CenterMessageBox.Show(this, ok ? Program.toolSettingData.GetStringData(10019) + ": " + Program.strFWVER
-                    : Program.FindSentenceString(700000020));
+                // Detection goes on after a pass without a reader, so that pass only gets a line.
+                if (ok)
+                {
+                    CenterMessageBox.Show(this, Program.toolSettingData.GetStringData(10019) + ": " + Program.strFWVER);
+                }
+                else
+                {
+                    AddMonitorLine(Program.FindSentenceString(700000020));
+                }
             });
         }
 

@@ -7,7 +7,7 @@ namespace WB2FSupportTool
     /// <summary>
     /// Text box for an unsigned decimal number between MinValue and MaxValue. Only digits can be
     /// typed; text that does not parse or lies outside the range is reverted to the last valid
-    /// value when the box is left.
+    /// value when the box is left or its panel is taken out of the grid.
     /// </summary>
     public class NumTextBox : TextBox
     {
@@ -117,6 +117,17 @@ namespace WB2FSupportTool
             // Before the Leave handlers, so they only ever see a valid number.
             RefuseInvalid();
             base.OnLeave(e);
+        }
+
+        protected override void OnParentChanged(EventArgs e)
+        {
+            // The grid closes an editor by taking its panel out; Mono raises no Leave then, so
+            // the box falls back when its panel moves, before the grid copies the text.
+            if (Parent != null)
+            {
+                Parent.ParentChanged += delegate { RefuseInvalid(); };
+            }
+            base.OnParentChanged(e);
         }
 
         protected override void OnValidating(CancelEventArgs e)

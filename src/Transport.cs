@@ -116,9 +116,10 @@ namespace WB2FSupportTool
             comport.PinChanged += new SerialPinChangedEventHandler(comport_PinChanged);
             comport.Handshake = Handshake.None;
             comport.RtsEnable = true;
-            comport.ParityReplace = 0x00;
+            // Mono does not implement ParityReplace; the open goes on without it.
+            try { comport.ParityReplace = 0x00; } catch (NotImplementedException) { }
             comport.ReadTimeout = 10;
-            comport.ParityReplace = 0x00;
+            try { comport.ParityReplace = 0x00; } catch (NotImplementedException) { }
             // The buffer size comes from tool setting 11011. It has to be set before Open, and a
             // missing 11011 throws here, outside any catch.
             comport.ReadBufferSize = Program.toolSettingData.GetIntData(11011);

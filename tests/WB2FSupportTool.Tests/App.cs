@@ -84,7 +84,13 @@ namespace WB2FSupportTool.Tests
             DateTime end = DateTime.Now.AddMilliseconds(ms);
             while (DateTime.Now < end)
             {
-                if (Ui(cond))
+                // Bounded, so a flooded UI thread fails the wait instead of hanging the run.
+                IAsyncResult r = Form.BeginInvoke(cond);
+                if (!r.AsyncWaitHandle.WaitOne(Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+                {
+                    return false;
+                }
+                if ((bool)Form.EndInvoke(r))
                 {
                     return true;
                 }

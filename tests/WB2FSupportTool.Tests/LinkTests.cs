@@ -69,6 +69,50 @@ namespace WB2FSupportTool.Tests
             Assert.True(App.Ui(() => F.btnConnect.Enabled));
         }
 
+        private static void SerialToMissingPort()
+        {
+            App.Disconnect();
+            App.Ui(delegate
+            {
+                Program.toolSettingData.SetIntData(10001, (int)Const.PORTTYPE.SERIAL);
+                Program.toolSettingData.SetStringData(10019, "COM99");
+                F.UpdateButtons();
+            });
+        }
+
+        [Fact]
+        public void SerialConnectToMissingPortFailsThenTcpConnects()
+        {
+            SerialToMissingPort();
+            App.Click(F.btnConnect);
+            Assert.Equal(Program.FindSentenceString(700000001), App.Message());
+            Assert.False(Program.IsOpen());
+            App.Connect();
+        }
+
+        [Fact]
+        public void AutoDetectWithoutReaderKeepsGoingUntilStopped()
+        {
+            SerialToMissingPort();
+            string none = Program.FindSentenceString(700000020);
+            try
+            {
+                App.Click(F.btnAutoDetect);
+                Assert.True(App.WaitFor(() => F.lstMonitor.Items.Cast<object>().Count(l => l.ToString() == none) >= 2, 60000),
+                    "fewer than two passes");
+                Assert.Null(App.OpenMessage());
+                App.Click(F.btnAutoDetect);
+                Assert.True(App.Clicked());
+                Assert.False(Program.scanner.IsAutoDetect());
+                Assert.True(App.Ui(() => F.btnConnect.Enabled));
+            }
+            finally
+            {
+                Program.scanner.AutoDetectStop();
+                Program.toolSettingData.SetIntData(10001, (int)Const.PORTTYPE.TCPIP);
+            }
+        }
+
         [Fact]
         public void CancelDuringReadStopsItAndRefusesUpload()
         {

@@ -40,6 +40,10 @@ namespace WB2FSupportTool.Tests
                 App.Click(F.btnBootStart);
                 Assert.True(App.WaitFor(() => F.txtBoot.Text.Contains("BOOT")), "no boot line");
                 Assert.Contains("^info<0D><0A>", App.Monitor(true));
+                // End reopens the serial port of 10019, which is not there: the link stays closed.
+                App.Click(F.btnBootEnd);
+                Assert.True(App.Clicked());
+                Assert.False(Program.IsOpen());
             }
             finally
             {

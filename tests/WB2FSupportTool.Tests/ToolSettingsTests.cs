@@ -59,6 +59,44 @@ namespace WB2FSupportTool.Tests
             }
         }
 
+        /// <summary>
+        /// Opens the row's editor as a click on its value label does; the open editor is closed.
+        /// </summary>
+        private static NumTextBox OpenEditor(int id)
+        {
+            App.Call(F.ucToolGrid, "label_Click", new System.Windows.Forms.Label { Name = "B" + id }, EventArgs.Empty);
+            return (NumTextBox)F.ucToolGrid.Controls.Find(id.ToString(), true)[0];
+        }
+
+        [Fact]
+        public void GridEditorFallsBackToLastValidBeforeSave()
+        {
+            App.Ui(delegate
+            {
+                Program.toolSettingData.SetIntData(10016, 7);
+                Program.toolSettingData.SetIntData(10017, 5);
+                F.UpdateToolSetting();
+                F.tabLeft.SelectedTab = F.tabTool;
+                if (F.ucToolGrid.Controls.Find("B10016", true).Length == 0)
+                {
+                    // Opens the Communication heading.
+                    App.Call(F.ucToolGrid, "label_Click", new System.Windows.Forms.Label { Name = "X10000" }, EventArgs.Empty);
+                }
+                OpenEditor(10016).Text = "1001";
+                OpenEditor(10017).Text = "";
+                OpenEditor(10016);
+            });
+            App.Click(F.btnToolSave);
+            App.Ui(delegate
+            {
+                Assert.Equal(7, Program.toolSettingData.GetIntData(10016));
+                Assert.Equal(5, Program.toolSettingData.GetIntData(10017));
+                Program.toolSettingData.SetIntData(10016, 0);
+                Program.toolSettingData.SetIntData(10017, 0);
+                F.UpdateToolSetting();
+            });
+        }
+
         [Fact]
         public void NextSettingInfoWalksIdsAndEndsWithZero()
         {
