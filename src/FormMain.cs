@@ -214,6 +214,8 @@ namespace WB2FSupportTool
         {
             Post(delegate
             {
+                // A found reader ends detection; the Scanner's thread leaves its loop but keeps the flag.
+                if (ok) Program.scanner.AutoDetectStop();
                 UpdateToolSetting();
                 UpdateButtons();
                 // Detection goes on after a pass without a reader, so that pass only gets a line.

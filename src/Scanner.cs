@@ -3169,7 +3169,8 @@ namespace WB2FSupportTool
             }
             try
             {
-                port.ParityReplace = 0;
+                // Mono does not implement ParityReplace; the try goes on without it.
+                try { port.ParityReplace = 0; } catch (NotImplementedException) { }
                 port.Open();
                 port.RtsEnable = true;
                 port.DtrEnable = true;
@@ -3256,7 +3257,7 @@ namespace WB2FSupportTool
                             {
                                 port.Parity = Parity.Even;
                             }
-                            port.ParityReplace = 0;
+                            try { port.ParityReplace = 0; } catch (NotImplementedException) { }
                             port.Open();
                             comgetc = ComgetcTest(ref port, Program.toolSettingData.GetByteData(10006), Program.toolSettingData.GetByteData(10007));
                             if (comgetc == null)

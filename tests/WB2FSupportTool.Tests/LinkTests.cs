@@ -114,6 +114,28 @@ namespace WB2FSupportTool.Tests
         }
 
         [Fact]
+        public void AutoDetectSuccessEndsDetection()
+        {
+            SerialToMissingPort();
+            try
+            {
+                App.Click(F.btnAutoDetect);
+                Assert.True(App.Clicked());
+                Assert.True(Program.scanner.IsAutoDetect());
+                F.AutoDetectEndNotify(true);
+                Assert.StartsWith("COM99: ", App.Message());
+                Assert.False(Program.scanner.IsAutoDetect());
+                Assert.Equal("Auto detect", App.Ui(() => F.btnAutoDetect.Text));
+                Assert.True(App.Ui(() => F.btnConnect.Enabled));
+            }
+            finally
+            {
+                Program.scanner.AutoDetectStop();
+                Program.toolSettingData.SetIntData(10001, (int)Const.PORTTYPE.TCPIP);
+            }
+        }
+
+        [Fact]
         public void CancelDuringReadStopsItAndRefusesUpload()
         {
             App.Disconnect();
