@@ -419,12 +419,13 @@ namespace WB2FSupportTool
         }
 
         /// <summary>
-        /// Busy-waits until stopwatchWait shows msec elapsed, sleeping in 10 ms steps and yielding
-        /// for the last few milliseconds. It returns at once unless stopwatchWait is already
-        /// running, and it stops early when the worker is told to exit.
+        /// Busy-waits until stopwatchWait, restarted here, shows msec elapsed, sleeping in 10 ms
+        /// steps and yielding for the last few milliseconds. It returns at once unless msec is
+        /// positive, and it stops early when the worker is told to exit.
         /// </summary>
         private void ThreadCOMwait(int msec)
         {
+            stopwatchWait.Restart();
             if (!(stopwatchWait.IsRunning && (msec > 0)))
             {
                 return;
@@ -1234,18 +1235,22 @@ namespace WB2FSupportTool
         /// </summary>
         private void PutTuneLogData(byte[] buf, int cnt)
         {
+            Monitor.Enter(recvbuf);
+            // The count is read again under the lock, so bytes that ReceiveData appended since the
+            // caller read it are handed on too, not cleared unread.
+            cnt = _recv_bytecnt;
             byte[] dat = new byte[cnt];
-            Monitor.Enter(sendq);
             Buffer.BlockCopy(buf, 0, dat, 0, cnt);
             _recv_bytecnt = 0;
-            Monitor.Exit(sendq);
+            Monitor.Exit(recvbuf);
             Program.TuneLogDataHadler(dat);
         }
 
         private void PutSupData(byte[] buf, int cnt)
         {
-            byte[] dat = new byte[cnt];
             Monitor.Enter(recvbuf);
+            cnt = _recv_bytecnt;
+            byte[] dat = new byte[cnt];
             Buffer.BlockCopy(buf, 0, dat, 0, cnt);
             _recv_bytecnt = 0;
             Monitor.Exit(recvbuf);
@@ -1300,9 +1305,9 @@ namespace WB2FSupportTool
 
                 // Scans for an "OK-" or "NG-" marker followed by two hex digits anywhere in the
                 // frame, not only at its start, so a prefix of any length in front of the reply
-                // does not hide it. The bound of Length - 5 keeps buf[i + 4] in range. A hit ends
+                // does not hide it. The bound of Length - 4 keeps buf[i + 4] in range. A hit ends
                 // parsing at once, so the command-specific switch below never sees that frame.
-                for (int i = 0; i < buf.Length - 5; i++)
+                for (int i = 0; i < buf.Length - 4; i++)
                 {
                     Int32 ibyte1 = Program.checkhex(buf[i + 3]);
                     Int32 ibyte2 = Program.checkhex(buf[i + 4]);
@@ -1687,9 +1692,9 @@ namespace WB2FSupportTool
                     // until something marks the current command done.
                     if (currentCmd.done)
                     {
+                        Monitor.Enter(sendq);
                         if (0 < sendq.Count())
                         {
-                            Monitor.Enter(sendq);
                             SendCmdT cmd = sendq.Dequeue();
                             _sendq_bytecnt -= cmd.data.Count();
                             currentCmd = cmd;
@@ -1710,6 +1715,10 @@ namespace WB2FSupportTool
                             {
                                 currentCmd.done = true;
                             }
+                        }
+                        else
+                        {
+                            Monitor.Exit(sendq);
                         }
                         if (bFileSendMode && 0 < _recv_bytecnt)
                         {

@@ -157,10 +157,11 @@ namespace WB2FSupportTool
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                return;
             }
-            // A receive count of 0 means the peer closed the connection. The socket is closed and
-            // no further receive is posted, which lets OpenTcp be used again.
+            // A receive count of 0 means the peer closed the connection, and -1 that the receive
+            // failed (a reset, or a socket that Close has closed). The socket is closed and no
+            // further receive is posted. While it is still the link's socket, OpenTcp may then be
+            // used again.
             if (recv > 0)
             {
                 this.OnReceive(this.tcpBuffer, recv);
@@ -171,8 +172,11 @@ namespace WB2FSupportTool
             }
             else
             {
-                startedReceiving = false;
-                this.tcpport.Close();
+                if (socket == this.tcpport)
+                {
+                    startedReceiving = false;
+                }
+                socket.Close();
             }
         }
         private void udpReceiveCallback(IAsyncResult ar)
@@ -186,9 +190,14 @@ namespace WB2FSupportTool
             }
             catch (SocketException sex)
             {
-                // Returns without posting another receive, so after any error the UDP link stops
-                // receiving until it is reopened.
+                // A reset, reported after a send to a port with no listener, keeps the link
+                // receiving. After any other error the UDP link stops receiving until it is
+                // reopened.
                 Console.WriteLine("受信エラー({0}/{1})", sex.Message, sex.ErrorCode);
+                if (sex.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    he.BeginReceive(this.udpReceiveCallback, he);
+                }
                 return;
             }
             catch (Exception ex)
@@ -251,8 +260,7 @@ namespace WB2FSupportTool
             {
                 byte[] dat = new byte[len];
 
-                comport.Read(dat, 0, len);
-                this.OnReceive( dat );
+                this.OnReceive(dat, comport.Read(dat, 0, len));
             }
             catch (Exception ex)
             {
@@ -305,9 +313,7 @@ namespace WB2FSupportTool
         public void Close() {
             if (tcpport != null)
             {
-                // A socket that is not connected is only dropped, without calling Close.
-                if(tcpport.Connected)
-                    tcpport.Close();
+                tcpport.Close();
                 tcpport = null;
             }
             if (udpport != null)

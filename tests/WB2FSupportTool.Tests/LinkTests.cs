@@ -31,9 +31,25 @@ namespace WB2FSupportTool.Tests
         public void TcpConnectReadsAllThenDisconnects()
         {
             Program.strFWVER = "";
-            App.Connect();
+            App.Ui(() => Program.toolSettingData.SetIntData(10017, 100));
+            try
+            {
+                App.Connect();
+            }
+            finally
+            {
+                App.Ui(() => Program.toolSettingData.SetIntData(10017, 0));
+            }
             Assert.Contains("STUB 1.00", Program.strFWVER);
             AssertMaskedEqualDevice();
+            // The command delay (10017) parts each sent command from the one before.
+            List<DateTime> sent = App.Ui(() => F.lstMonitor.Items.Cast<object>().Select(o => o.ToString())
+                .Where(l => l.Substring(12, 4) == " TX ").Select(l => DateTime.ParseExact(l.Substring(0, 12), "HH:mm:ss.fff", null)).ToList());
+            Assert.True(sent.Count > 5);
+            for (int i = 1; i < sent.Count; i++)
+            {
+                Assert.True((sent[i] - sent[i - 1]).TotalMilliseconds >= 90, sent[i].ToString("ss.fff"));
+            }
             App.Click(F.btnDisconnect);
             Assert.True(App.WaitFor(() => !Program.IsOpen() && F.btnConnect.Enabled));
         }
