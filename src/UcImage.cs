@@ -88,6 +88,8 @@ namespace WB2FSupportTool {
 
             sshot_timer = new System.Timers.Timer();
             sshot_timer.Enabled = false;
+            // Elapsed runs on the UI thread, as continuecheck changes pictureBox1's menu.
+            sshot_timer.SynchronizingObject = this;
             // Overwritten by DelaySshot or SendComplete before each start.
             sshot_timer.Interval = 10;
             sshot_timer.Elapsed += new System.Timers.ElapsedEventHandler(sshot_timer_Elapsed);
@@ -121,8 +123,8 @@ namespace WB2FSupportTool {
         }
 
         /// <summary>
-        /// System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread. The timer
-        /// is stopped first so each start gives exactly one shot.
+        /// Raised on the UI thread through SynchronizingObject. The timer is stopped first so each
+        /// start gives exactly one shot.
         /// </summary>
         private void sshot_timer_Elapsed(Object sender, EventArgs e) {
             sshot_timer.Stop();
@@ -131,7 +133,7 @@ namespace WB2FSupportTool {
         }
 
         /// <summary>
-        /// One-shot like sshot_timer, and it also runs off the UI thread. It is armed only by
+        /// One-shot like sshot_timer, but it runs off the UI thread. It is armed only by
         /// SshotOK while nextdraw is set.
         /// </summary>
         private void image_get_timer_Elapsed(Object sender, EventArgs e) {
@@ -197,6 +199,7 @@ namespace WB2FSupportTool {
                 Program.GetMainForm().Enabled = false;
 
                 // The viewer opened later by ImageModeEnd reads LastImagePath, not this image.
+                monimage.Dispose();
                 monimage = null;
                 if (Program.toolSettingData.GetIntData(10714) == 0) {
                     //スーパーバイザモード解除
@@ -241,10 +244,10 @@ namespace WB2FSupportTool {
                 Program.GetMainForm().BrightnessEnable(true);
             }
             else {
-                // Only requests a stop; the run ends at the next continuecheck or SetImage. With
-                // the port closed, ImageModeEnd is called here instead of waiting for another
-                // cycle.
-                continuestop = true;
+                // Only requests a stop, and only while a run is active; the run ends at the next
+                // continuecheck or SetImage. With the port closed, ImageModeEnd is called here
+                // instead of waiting for another cycle.
+                continuestop = continuemode;
                 Program.GetMainForm().BrightnessEnable(false);
                 if (!Program.IsOpen()) {
                     ImageModeEnd();
@@ -255,8 +258,7 @@ namespace WB2FSupportTool {
         private void SendSsshotDrow(bool queue=true) {
             Trace.WriteLine(string.Format("{0} SX   {1}", Environment.TickCount.ToString(), ""));
             // continuecheck consumes a pending stop request. When one is pending, no capture is
-            // sent and the main form's buttons are refreshed through Invoke, because the timer
-            // path reaches here off the UI thread.
+            // sent and the main form's buttons are refreshed.
             if ( continuecheck() ) {
                 this.Invoke(new delegateUpdateContinue(UpdateContinue));
             }
@@ -350,11 +352,11 @@ namespace WB2FSupportTool {
                     sfd.FileName = "WB2F_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ext;
                     if (sfd.ShowDialog() == DialogResult.OK) {
                         try {
-                            // Overwrites an existing file. A failed copy is caught and shows
-                            // nothing.
+                            // Overwrites an existing file. A failed copy shows its error.
                             System.IO.File.Copy(this.LastImagePath, sfd.FileName, true);
                         }
-                        catch (Exception) {
+                        catch (Exception err) {
+                            CenterMessageBox.Show(Program.GetMainForm(), err.Message);
                         }
                     }
                     sfd.Dispose();
@@ -405,8 +407,7 @@ namespace WB2FSupportTool {
         }
 
         private void button6_Click(object sender, EventArgs e) {
-            // ImageClear disposes the current image first, which releases the file so the same
-            // path can be opened again.
+            // ImageClear disposes the current image first.
             ImageClear();
             if(this.LastImagePath != null) {
                 SetImageFile(this.LastImagePath);
@@ -435,7 +436,11 @@ namespace WB2FSupportTool {
         }
 
         public void ImageClear() {
+            Image shown = pictureBox1.Image;
             pictureBox1.Image = null;
+            if (shown != null) {
+                shown.Dispose();
+            }
             if (monimage != null) {
                 monimage.Dispose();
             }
@@ -446,9 +451,13 @@ namespace WB2FSupportTool {
         }
 
         private void SetImageFile(string imagepath) {
-            // Image.FromFile keeps the file open until the image is disposed, and throws on a
-            // missing or unreadable file.
-            monimage = Image.FromFile(imagepath);
+            // Read into memory, so the file is not kept open; throws on a missing or unreadable
+            // file. The previous image is disposed once the new one has loaded.
+            Image old = monimage;
+            monimage = Image.FromStream(new MemoryStream(File.ReadAllBytes(imagepath)));
+            if (old != null) {
+                old.Dispose();
+            }
             if (monimage != null) {
                 ImageValid(true);
                 draw_monimage();
@@ -545,6 +554,10 @@ namespace WB2FSupportTool {
 
             this.pictureBox1.Height = height;
             this.pictureBox1.Top = (240-height)/2;
+            if (bmp != null) {
+                g.Dispose();
+                bmp.Dispose();
+            }
             bmp = new Bitmap(pictureBox1.Width, pictureBox1.Height);
             g = Graphics.FromImage(bmp);
             if(monimage != null ) {
@@ -552,7 +565,11 @@ namespace WB2FSupportTool {
                 g.DrawImage(monimage, 0, 0, pictureBox1.Width, monheight);
             }
             g.Dispose();
+            Image shown = pictureBox1.Image;
             pictureBox1.Image = bmp;
+            if (shown != null) {
+                shown.Dispose();
+            }
 
             draw_decoderect();
         }
@@ -613,6 +630,7 @@ namespace WB2FSupportTool {
                 for (int i = 0; i < pictureBox2.Height; i += 20) {
                     g.DrawLine(p, new Point(cx - 10, i), new Point(cx + 10, i));
                 }
+                p.Dispose();
                 p = new Pen(Brushes.LightGreen, 2);
                 p.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
                 g.DrawLine(p, new Point(cx, 0), new Point(cx, pictureBox1.Height));
@@ -630,6 +648,7 @@ namespace WB2FSupportTool {
                 for (int i = 0; i < pictureBox2.Height; i += 20) {
                     g.DrawLine(p, new Point(0, i), new Point(pictureBox1.Width, i));
                 }
+                p.Dispose();
                 p = new Pen(Brushes.LightGreen, 2);
                 p.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
                 g.DrawLine(p, new Point(cx, 0), new Point(cx, pictureBox1.Height));
@@ -716,10 +735,15 @@ namespace WB2FSupportTool {
                 int y = imageheight * mousepos.Y / pictureBox1.Height;
                 string str = string.Format("({0}, {1})", x, y);
                 SizeF sz = g.MeasureString(str, fnt,1000);
+                fnt.Dispose();
             }
 
             g.Dispose();
+            Image shown = pictureBox2.Image;
             pictureBox2.Image = bmp;
+            if (shown != null) {
+                shown.Dispose();
+            }
         }
 
         public void UpdateButtons() {

@@ -210,6 +210,23 @@ namespace WB2FSupportTool.Tests
         }
 
         [Fact]
+        public void NewImageDisposesThePrevious()
+        {
+            App.Disconnect();
+            string first = ImageFile(640, 480);
+            string second = ImageFile(320, 240);
+            Image old = null;
+            App.Ui(delegate
+            {
+                F.ucImage.SetImage(first);
+                old = (Image)App.Get(F.ucImage, "monimage");
+                F.ucImage.SetImage(second);
+            });
+            Assert.Throws<ArgumentException>(() => old.Width);
+            Assert.Equal(320, App.Ui(() => ((Image)App.Get(F.ucImage, "monimage")).Width));
+        }
+
+        [Fact]
         public void CompleteImageRules()
         {
             byte[] bmp = new byte[16 + 40];
