@@ -407,7 +407,8 @@ namespace WB2FSupportTool {
         }
 
         private void button6_Click(object sender, EventArgs e) {
-            // ImageClear disposes the current image first.
+            // ImageClear disposes the current image first, which releases the file so the same
+            // path can be opened again.
             ImageClear();
             if(this.LastImagePath != null) {
                 SetImageFile(this.LastImagePath);
@@ -451,10 +452,11 @@ namespace WB2FSupportTool {
         }
 
         private void SetImageFile(string imagepath) {
-            // Read into memory, so the file is not kept open; throws on a missing or unreadable
-            // file. The previous image is disposed once the new one has loaded.
+            // Image.FromFile keeps the file open until the image is disposed, and throws on a
+            // missing or unreadable file. The previous image is disposed once the new one has
+            // loaded, which releases its file.
             Image old = monimage;
-            monimage = Image.FromStream(new MemoryStream(File.ReadAllBytes(imagepath)));
+            monimage = Image.FromFile(imagepath);
             if (old != null) {
                 old.Dispose();
             }
