@@ -108,8 +108,9 @@ namespace WB2FSupportTool
 
         public void ReceiveComplete() { 
             // Discards every edit, including addresses that were never received, by copying the
-            // whole received buffer over the edited copy. modifyMap is not cleared here.
-            Buffer.BlockCopy(this.settingByte, 0, this.tempByte, 0, this.settingByte.Count<byte>()); }
+            // whole received buffer over the edited copy, and clears every modified mark with it.
+            Buffer.BlockCopy(this.settingByte, 0, this.tempByte, 0, this.settingByte.Count<byte>());
+            Array.Clear(this.modifyMap, 0, this.modifyMap.Length); }
 
         public bool IsModified(int addr){ return this.modifyMap[addr]; }
 

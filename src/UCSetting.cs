@@ -293,7 +293,8 @@ namespace WB2FSupportTool
                         }
                     }
 
-                    if (error)
+                    // A file without the ADDRESS row is a format error too, not an empty load.
+                    if (error || !header)
                     {
                         CenterMessageBox.Show(Program.GetMainForm(), "File format error!!");
                     }

@@ -105,7 +105,8 @@ namespace WB2FSupportTool
         public SettingDataIf[] GetSettingData()
         {
             // One entry per stored row in all columns, column by column. Each entry carries the
-            // value label's text rather than the editor's.
+            // value label's text rather than the editor's; rows without one (headings, fillers)
+            // carry null.
             SettingDataIf[] sd = new SettingDataIf[settingDataList.Sum(l => l.Count())];
 
             int ct = 0;
@@ -114,14 +115,14 @@ namespace WB2FSupportTool
                 foreach (UiData d in colDataList)
                 {
                     sd[ct].id = d.info._id;
-                    sd[ct].data = d.label.Text;
+                    sd[ct].data = (d.label != null) ? d.label.Text : null;
                     ct++;
                 }
             }
             return sd;
         }
         /// <summary>
-        /// An id with no row returns a default struct: id 0 and null data.
+        /// An id with no row that has a value label returns a default struct: id 0 and null data.
         /// </summary>
         public SettingDataIf GetSettingData(int id)
         {
@@ -131,7 +132,7 @@ namespace WB2FSupportTool
             {
                 foreach (UiData d in colDataList)
                 {
-                    if (d.info._id == id)
+                    if ((d.info._id == id) && (d.label != null))
                     {
                         sd.id = d.info._id;
                         sd.data = d.label.Text;
@@ -147,14 +148,14 @@ namespace WB2FSupportTool
         public void SetSettingData(SettingDataIf[] settingdataif)
         {
             // Sets only the value labels; editors and setting data are untouched. Ids with no row
-            // are ignored, and every row with a matching id is updated.
+            // are ignored, and every row with a matching id and a value label is updated.
             foreach (SettingDataIf sd in settingdataif)
             {
                 foreach (List<UiData> colDataList in settingDataList)
                 {
                     foreach (UiData d in colDataList)
                     {
-                        if (sd.id == d.info._id)
+                        if ((sd.id == d.info._id) && (d.label != null))
                         {
                             d.label.Text = sd.data;
                         }
@@ -990,7 +991,7 @@ namespace WB2FSupportTool
                     {
                         for (int col = 0; col < uiDataList.Count(); col++)
                         {
-                            if (uiDataList[col][i].label.Name == lname)
+                            if ((uiDataList[col][i].label != null) && (uiDataList[col][i].label.Name == lname))
                             {
                                 if (tname[0] == 'B')
                                 {
@@ -1625,7 +1626,7 @@ namespace WB2FSupportTool
                     if ((d.info._id == id) && (d.info._param_type == 1))
                     {
                         ComboBox cb = (ComboBox)d.panel.Controls[0];
-                        cb.SelectedText = text;
+                        cb.SelectedItem = text;
                         if ((d.info._param_type == 2) && ((HexTextBox)(d.panel.Controls[0])).IsEmpty())
                         {
                             d.label.Text = "";
@@ -1741,6 +1742,7 @@ namespace WB2FSupportTool
                 htb.HexDelete = false;
                 htb.Name = info._id.ToString();
                 htb.Font = this.m_fn;
+                htb.Leave += new System.EventHandler(Control_Leave);
                 panel.Controls.Add(htb);
             }
             else if (info._param_type == 7)
@@ -1799,7 +1801,7 @@ namespace WB2FSupportTool
                 }
                 d.label.Text = cb.Text;
             }
-            else if (d.info._param_type == 2)
+            else if ((d.info._param_type == 2) || (d.info._param_type == 5))
             {
                 HexTextBox htb = (HexTextBox)d.panel.Controls[0];
                 for (int i = 0; i < d.info._datasize; i++)
@@ -2024,8 +2026,9 @@ namespace WB2FSupportTool
                 catch
                 {
                 }
-                // An unparsable default leaves -1, which clears the selection.
-                cb.SelectedIndex = val;
+                // The default is a list number, so its item is looked up. An unparsable or
+                // unlisted default gives -1, which clears the selection.
+                cb.SelectedIndex = Array.IndexOf(lst._list_num, (ulong)val);
                 d.label.Text = cb.Text;
             }
             else if (d.info._param_type == 2)
@@ -2140,7 +2143,7 @@ namespace WB2FSupportTool
             }
             else if (d.info._param_type == 3)
             {
-                int sel = int.Parse(((System.Windows.Forms.TextBox)d.panel.Controls[0]).Text);
+                int sel = int.Parse(((System.Windows.Forms.TextBox)d.panel.Controls[0]).Text, System.Globalization.NumberStyles.HexNumber);
                 Program.toolSettingData.SetIntData(d.info._id, sel);
             }
             else if (d.info._param_type == 4)

@@ -160,6 +160,48 @@ namespace WB2FSupportTool.Tests
             Assert.Equal(Program.FindSentenceString(Program.FindWindowObjectInfo(UiID.MSG_SET2).sentence), App.Message());
         }
 
+        [Fact]
+        public void ReceivedIpRowIsShownAndKeptByItsEditor()
+        {
+            // Row 110001 (4 bytes at 0x0302) as an IP-address row.
+            string tmp = ToolSettingsTests.TableCopy(delegate (string[] v)
+            {
+                if (v[0] == "110001")
+                {
+                    v[3] = "5";
+                }
+                return v;
+            });
+            byte[] old = Program.settingData.GetSettingData(0x0302, 4);
+            try
+            {
+                App.Ui(delegate
+                {
+                    UcSettingGrid g = new UcSettingGrid();
+                    try
+                    {
+                        Program.LoadTables(tmp);
+                        g.Init((int)UiID.BTN_SET_SETTING, true, new[] { 100000 }, new[] { 333204 }, "", "", new[] { "" }, true);
+                    }
+                    finally
+                    {
+                        Program.LoadTables(ToolSettingsTests.RealData);
+                    }
+                    // As a reply from the reader stores it.
+                    Program.settingData.SetSettingData(0x0302, new byte[] { 4, 3, 2, 1 });
+                    g.UpdateSettingControlData();
+                    Assert.Equal("1.2.3.4", g.GetSettingData(110001).data);
+                    App.Call(g, "label_Click", new System.Windows.Forms.Label { Name = "B110001" }, EventArgs.Empty);
+                    g.clearLastControl();
+                    Assert.Equal(new byte[] { 4, 3, 2, 1 }, Program.settingData.GetTempData(0x0302, 4));
+                });
+            }
+            finally
+            {
+                App.Ui(() => Program.settingData.SetSettingData(0x0302, old));
+            }
+        }
+
         internal static System.Windows.Forms.Button UcSettingButton(string name)
         {
             return (System.Windows.Forms.Button)App.Get(F.ucSetting, name);

@@ -123,6 +123,16 @@ namespace WB2FSupportTool.Tests
             Assert.Equal(128, App.Device.Memory[0x0B00]);
         }
 
+        [Fact]
+        public void FileWithoutAddressRowGivesFormatError()
+        {
+            App.Connect();
+            App.Click(LinkTests.UcSettingButton("button2"));
+            App.FileDialog(WriteCsv(new[] { "\"FW-VER\",\"x\",,,,,,,", Row(0x0B00, 1) }));
+            Assert.Equal("File format error!!", App.Message());
+            Assert.False(Program.IsScannarBusy());
+        }
+
         [Theory]
         [InlineData("\"a\",\"b,c\"", "a|b,c")]
         [InlineData("\"say \"\"hi\"\"\", x ", "say \"hi\"|x")]

@@ -98,6 +98,38 @@ namespace WB2FSupportTool.Tests
         }
 
         [Fact]
+        public void IpEditorCommitsWhenLeftAndRowsReadBack()
+        {
+            try
+            {
+                App.Ui(delegate
+                {
+                    F.UpdateToolSetting();
+                    F.tabLeft.SelectedTab = F.tabTool;
+                    if (F.ucToolGrid.Controls.Find("B10051", true).Length == 0)
+                    {
+                        // Opens the Network heading.
+                        App.Call(F.ucToolGrid, "label_Click", new System.Windows.Forms.Label { Name = "X10050" }, EventArgs.Empty);
+                    }
+                    App.Call(F.ucToolGrid, "label_Click", new System.Windows.Forms.Label { Name = "B10051" }, EventArgs.Empty);
+                    ((HexTextBox)F.ucToolGrid.Controls.Find("10051", true)[0]).SetData(new byte[] { 2, 0, 0, 127 });
+                    // Focus moves to a button outside the grid, as a click on it does.
+                    F.btnToolDefault.Focus();
+                });
+                App.Ui(delegate
+                {
+                    Assert.Equal("127.0.0.2", F.ucToolGrid.GetSettingData().First(s => s.id == 10051).data);
+                    F.ucToolGrid.SetListTextSel(10002, Program.FindSentenceString(600207));
+                    Assert.Equal(7, F.ucToolGrid.GetListSel(10002));
+                });
+            }
+            finally
+            {
+                App.Ui(() => F.UpdateToolSetting());
+            }
+        }
+
+        [Fact]
         public void NextSettingInfoWalksIdsAndEndsWithZero()
         {
             Assert.Equal(10000, Program.GetNextSettingInfo(-1)._id);
@@ -107,12 +139,12 @@ namespace WB2FSupportTool.Tests
             Assert.Equal(0, Program.GetNextSettingInfo(int.MaxValue)._id);
         }
 
-        private static readonly string RealData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+        internal static readonly string RealData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
 
         /// <summary>
         /// A copy of the tables with SettingInfo.csv's data rows passed through edit (null drops).
         /// </summary>
-        private static string TableCopy(Func<string[], string[]> edit)
+        internal static string TableCopy(Func<string[], string[]> edit)
         {
             string tmp = App.NewDir();
             foreach (string f in Directory.GetFiles(RealData))
@@ -157,6 +189,56 @@ namespace WB2FSupportTool.Tests
             Assert.Equal(100, d.GetIntData(11009));
             Assert.False(mask[0x0B01] || mask[0x0B02]);
             Assert.True(mask[0x0B00] && mask[0x0B80]);
+        }
+
+        [Fact]
+        public void HexNumberSavedAndListDefaultFoundByNumber()
+        {
+            // 11009 as a hex-number row; 10002 on list 10, whose numbers (10, 0, 1, ...) are not
+            // its indexes, with default number 3.
+            string tmp = TableCopy(delegate (string[] v)
+            {
+                if (v[0] == "11009")
+                {
+                    v[3] = "3";
+                }
+                if (v[0] == "10002")
+                {
+                    v[8] = "10";
+                    v[11] = "3";
+                }
+                return v;
+            });
+            try
+            {
+                App.Ui(delegate
+                {
+                    UcSettingGrid g = new UcSettingGrid();
+                    try
+                    {
+                        Program.LoadTables(tmp);
+                        g.Init((int)UiID.BTN_SET_SETTING, false, new[] { 1 }, new[] { 20000 }, "", "", new[] { "" }, false);
+                    }
+                    finally
+                    {
+                        Program.LoadTables(RealData);
+                    }
+                    Program.toolSettingData.SetIntData(11009, 0x1F);
+                    g.UpdateToolSettingControlData();
+                    g.SaveToolSetting();
+                    Assert.Equal(0x1F, Program.toolSettingData.GetIntData(11009));
+                    g.SetToolSetttingDefault();
+                    Assert.Equal(4, g.GetListSel(10002));
+                });
+            }
+            finally
+            {
+                App.Ui(delegate
+                {
+                    Program.toolSettingData.SetIntData(11009, 100);
+                    F.UpdateToolSetting();
+                });
+            }
         }
 
         [Fact]
