@@ -369,7 +369,8 @@ namespace WB2FSupportTool
         /// <summary>
         /// Stops the worker first. The flag is cleared and the semaphore posted so the thread wakes
         /// and leaves its loop, and the join waits up to one second. After that the transport is
-        /// closed and queued, unsent commands are discarded.
+        /// closed, queued, unsent commands are discarded, and a tune-log or SUP stream and the
+        /// command in progress end with the link.
         /// </summary>
         public void PortClose()
         {
@@ -386,6 +387,9 @@ namespace WB2FSupportTool
                 _sendq_bytecnt = 0;
             }
             _recv_bytecnt = 0;
+            m_tunelogmode = false;
+            m_supmode = -1;
+            currentCmd.done = true;
             stopwatch.Stop();
         }
         public bool IsOpen()

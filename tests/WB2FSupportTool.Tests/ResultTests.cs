@@ -87,6 +87,19 @@ namespace WB2FSupportTool.Tests
         }
 
         [Fact]
+        public void DisconnectDuringLotThenConnectReadsSettings()
+        {
+            App.Connect();
+            App.Click(F.btnLot);
+            Assert.True(App.WaitFor(() => Lines(F.txtResultTune).Length >= 1), "no tune lines");
+            App.Click(F.btnDisconnect);
+            Assert.True(App.WaitFor(() => !Program.IsOpen()));
+            App.Ui(() => F.lstMonitor.Items.Clear());
+            App.Connect();
+            Assert.Contains("^g2100b20<0D><0A>", App.Monitor(true));
+        }
+
+        [Fact]
         public void SupaFromCommandPageStreamsUntilStop()
         {
             App.Connect();
