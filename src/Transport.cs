@@ -167,8 +167,14 @@ namespace WB2FSupportTool
                 this.OnReceive(this.tcpBuffer, recv);
                 // The next receive is posted only after OnReceive returns. Data is therefore
                 // handed on in arrival order and the shared buffer is never overwritten while it
-                // is in use.
-                socket.BeginReceive(this.tcpBuffer, 0, this.tcpBuffer.Length, SocketFlags.None, this.tcpReceiveCallback, socket);
+                // is in use. Close may have closed the socket meanwhile; then the link has ended.
+                try
+                {
+                    socket.BeginReceive(this.tcpBuffer, 0, this.tcpBuffer.Length, SocketFlags.None, this.tcpReceiveCallback, socket);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
             else
             {
@@ -207,7 +213,14 @@ namespace WB2FSupportTool
             }
             this.OnReceive(buf);
 
-            he.BeginReceive(this.udpReceiveCallback, he);
+            // Close may have closed the client while OnReceive ran; then the link has ended.
+            try
+            {
+                he.BeginReceive(this.udpReceiveCallback, he);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         public void tcpSend(byte[] data) {
