@@ -192,14 +192,14 @@ namespace WB2FSupportTool
         /// </summary>
         public static string comNameChop(string name)
         {
-            var Renames = "";
+            var portName = "";
 
             foreach (var c in name)
             {
                 if (c == ':') break;
-                Renames += c;
+                portName += c;
             }
-            return Renames;
+            return portName;
         }
 
         /// <summary>
@@ -299,7 +299,7 @@ namespace WB2FSupportTool
                     case 7: downspeed = 57600; break;
                     case 8: downspeed = 115200; break;
                 }
-                Parity downpriority = Parity.None;
+                Parity downparity = Parity.None;
                 StopBits downstopbits = StopBits.One;
                 int iPortChar = Program.toolSettingData.GetIntData(10003);
                 int downdatabits = 8;
@@ -312,18 +312,18 @@ namespace WB2FSupportTool
                 int iParityMode = Program.toolSettingData.GetIntData(10004);
                 if (iParityMode == 1)
                 {
-                    downpriority = Parity.Even;
+                    downparity = Parity.Even;
                 }
                 else if (iParityMode == 2)
                 {
-                    downpriority = Parity.Odd;
+                    downparity = Parity.Odd;
                 }
                 if (Program.toolSettingData.GetIntData(10005) == 1)
                 {
                     downstopbits = StopBits.Two;
                 }
                 idata = m_trans.OpenSerial(comNameChop(Program.toolSettingData.GetStringData(10019)),
-                                           downspeed, downpriority, downdatabits, downstopbits);
+                                           downspeed, downparity, downdatabits, downstopbits);
             }
             else if (m_porttype == (int)Const.PORTTYPE.TCPIP)
             {
@@ -622,12 +622,12 @@ namespace WB2FSupportTool
 
         /// <summary>
         /// Returns the ASCII upper-case hex digit for the nibble at the given shift. For example,
-        /// addr 0x2A4F with shift 8 gives 0xA, which becomes 'A' (0x0A + 0x37 = 0x41).
+        /// value 0x2A4F with shift 8 gives 0xA, which becomes 'A' (0x0A + 0x37 = 0x41).
         /// </summary>
-        private byte hexchar(int addr, int shift)
+        private byte hexchar(int value, int shift)
         {
             byte b;
-            b = (byte)((addr >> shift) & 0x000F);
+            b = (byte)((value >> shift) & 0x000F);
             if (b < 10)
             {
                 b += (byte)0x30;
@@ -664,7 +664,7 @@ namespace WB2FSupportTool
         /// </summary>
         public int SerialSendByteBuffer(byte[] buf)
         {
-            int downFlag = 0;
+            int queuedBytes = 0;
 
             if (IsOpen() == true)
             {
@@ -675,9 +675,9 @@ namespace WB2FSupportTool
                 send.retrycount = 0;
                 send.done = false;
                 SendCommand(send);
-                downFlag = _sendq_bytecnt;      // total length of all unsent commands in the queue
+                queuedBytes = _sendq_bytecnt;      // total length of all unsent commands in the queue
             }
-            return downFlag;
+            return queuedBytes;
         }
 
         /// <summary>
@@ -688,11 +688,11 @@ namespace WB2FSupportTool
         /// </summary>
         public SendCmdT MakeSendCommand(int id, byte[] prefix, byte[] suffix, byte[] data, bool checksum = false)
         {
-            Program.CommandInfo data2 = Program.FindCommandInfo(id);
-            SendCmdT car = new SendCmdT();
-            if (data2.enable)
+            Program.CommandInfo info = Program.FindCommandInfo(id);
+            SendCmdT cmd = new SendCmdT();
+            if (info.enable)
             {
-                string op = data2.command0;
+                string op = info.command0;
                 int len = op.Length;
                 int prelen = 0;
                 int suflen = 0;
@@ -791,8 +791,8 @@ namespace WB2FSupportTool
                     }
                     usum = (ushort)~usum;
                     usum += 1;
-                    buf[buflen++] = hexchar((int)usum, 4);
-                    buf[buflen++] = hexchar((int)usum, 0);
+                    buf[buflen++] = hexchar(usum, 4);
+                    buf[buflen++] = hexchar(usum, 0);
                 }
                 if (suffix != null && suffix.Count() > 0 && suffix[0] != 0)
                 {
@@ -810,13 +810,13 @@ namespace WB2FSupportTool
                         }
                     }
                 }
-                car.id = data2.id;
-                car.data = buf;
-                car.timeout = data2.timeout;
-                car.retrycount = data2.retry;
-                car.done = false;
+                cmd.id = info.id;
+                cmd.data = buf;
+                cmd.timeout = info.timeout;
+                cmd.retrycount = info.retry;
+                cmd.done = false;
             }
-            return car;
+            return cmd;
         }
         public SendCmdT MakeSendCommand(int id, bool prefix, bool suffix, byte[] data, bool checksum = false)
         {
@@ -1006,10 +1006,10 @@ namespace WB2FSupportTool
                 }
                 byte[] buf = new byte[5];
                 int buflen = 0;
-                buf[buflen++] = (byte)(hexchar(addr, 12));
-                buf[buflen++] = (byte)(hexchar(addr, 8));
-                buf[buflen++] = (byte)(hexchar(addr, 4));
-                buf[buflen++] = (byte)(hexchar(addr, 0));
+                buf[buflen++] = hexchar(addr, 12);
+                buf[buflen++] = hexchar(addr, 8);
+                buf[buflen++] = hexchar(addr, 4);
+                buf[buflen++] = hexchar(addr, 0);
                 buf[buflen++] = 0x78;
 
                 SendCmdT send = MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum);
@@ -1031,14 +1031,14 @@ namespace WB2FSupportTool
                 }
                 byte[] buf = new byte[7];
                 int buflen = 0;
-                buf[buflen++] = (byte)(hexchar(addr, 12));
-                buf[buflen++] = (byte)(hexchar(addr, 8));
-                buf[buflen++] = (byte)(hexchar(addr, 4));
-                buf[buflen++] = (byte)(hexchar(addr, 0));
+                buf[buflen++] = hexchar(addr, 12);
+                buf[buflen++] = hexchar(addr, 8);
+                buf[buflen++] = hexchar(addr, 4);
+                buf[buflen++] = hexchar(addr, 0);
                 buf[buflen++] = (byte)('b');
                 
-                buf[buflen++] = (byte)(hexchar(len, 4));
-                buf[buflen++] = (byte)(hexchar(len, 0));
+                buf[buflen++] = hexchar(len, 4);
+                buf[buflen++] = hexchar(len, 0);
 
                 SendCmdT send = MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum);
                 SendCommand(send);
@@ -1056,13 +1056,13 @@ namespace WB2FSupportTool
                 }
                 byte[] buf = new byte[len];
                 int buflen = 0;
-                buf[buflen++] = (byte)(hexchar(addr, 12));
-                buf[buflen++] = (byte)(hexchar(addr, 8));
-                buf[buflen++] = (byte)(hexchar(addr, 4));
-                buf[buflen++] = (byte)(hexchar(addr, 0));
+                buf[buflen++] = hexchar(addr, 12);
+                buf[buflen++] = hexchar(addr, 8);
+                buf[buflen++] = hexchar(addr, 4);
+                buf[buflen++] = hexchar(addr, 0);
                 buf[buflen++] = 0x78;
-                buf[buflen++] = (byte)(hexchar(data, 4));
-                buf[buflen++] = (byte)(hexchar(data, 0));
+                buf[buflen++] = hexchar(data, 4);
+                buf[buflen++] = hexchar(data, 0);
 
                 SendCmdT send = MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum);
                 SendCommand(send);
@@ -1084,18 +1084,18 @@ namespace WB2FSupportTool
                 }
                 byte[] buf = new byte[len * 2 + 7];
                 int buflen = 0;
-                buf[buflen++] = (byte)(hexchar(addr, 12));
-                buf[buflen++] = (byte)(hexchar(addr, 8));
-                buf[buflen++] = (byte)(hexchar(addr, 4));
-                buf[buflen++] = (byte)(hexchar(addr, 0));
+                buf[buflen++] = hexchar(addr, 12);
+                buf[buflen++] = hexchar(addr, 8);
+                buf[buflen++] = hexchar(addr, 4);
+                buf[buflen++] = hexchar(addr, 0);
                 buf[buflen++] = (byte)('b');
 
-                buf[buflen++] = (byte)(hexchar((ushort)len, 4));
-                buf[buflen++] = (byte)(hexchar((ushort)len, 0));
+                buf[buflen++] = hexchar((ushort)len, 4);
+                buf[buflen++] = hexchar((ushort)len, 0);
                 for (int i = 0; i < len; i++)
                 {
-                    buf[buflen++] = (byte)(hexchar(data[i], 4));
-                    buf[buflen++] = (byte)(hexchar(data[i], 0));
+                    buf[buflen++] = hexchar(data[i], 4);
+                    buf[buflen++] = hexchar(data[i], 0);
                 }
                 SendCmdT send = MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum);
                 SendCommand(send);
@@ -1319,12 +1319,12 @@ namespace WB2FSupportTool
                     {
                         // The two hex digits form the status code. For example, "OK-1A" gives 1 *
                         // 16 + 10 = 26.
-                        RecvOK((int)ibyte1 * 16 + ibyte2);
+                        RecvOK(ibyte1 * 16 + ibyte2);
                         return result;
                     }
                     if ((buf[i] == 'N') && (buf[i + 1] == 'G') && (buf[i + 2] == '-') && (0 <= ibyte1) && (0 <= ibyte2))
                     {
-                        result = RecvNG((int)ibyte1 * 16 + ibyte2);
+                        result = RecvNG(ibyte1 * 16 + ibyte2);
                         return result;
                     }
                 }
@@ -1736,9 +1736,9 @@ namespace WB2FSupportTool
                     }
                     else
                     {
-                        long msecCmdSend = stopwatch.ElapsedMilliseconds;
-                        long msecLastRecv = msecCmdSend - _msec_lastrecv;
-                        long msecSend = msecCmdSend - _msec_cmdsend;
+                        long msecNow = stopwatch.ElapsedMilliseconds;
+                        long msecLastRecv = msecNow - _msec_lastrecv;
+                        long msecSend = msecNow - _msec_cmdsend;
                         int recvbufcnt = _recv_bytecnt;
                         bool bCmdEnd = false;
                         // Tune-log and SUP modes stream data. Everything received so far is handed
@@ -1790,7 +1790,7 @@ namespace WB2FSupportTool
                                 if (_recv_first)
                                 {
                                     _recv_first = false;
-                                    _msec_lastrecv = msecCmdSend;
+                                    _msec_lastrecv = msecNow;
                                     _lase_recv_bytecnt = recvbufcnt;
                                 }
                                 else if (((500 < msecLastRecv) && (m_porttype == (int)Const.PORTTYPE.SERIAL)) || ((2000 < msecLastRecv) && (m_porttype != (int)Const.PORTTYPE.SERIAL)))
@@ -1801,7 +1801,7 @@ namespace WB2FSupportTool
                                 }
                                 else if (recvbufcnt != _lase_recv_bytecnt)
                                 {
-                                    _msec_lastrecv = msecCmdSend;
+                                    _msec_lastrecv = msecNow;
                                     _lase_recv_bytecnt = recvbufcnt;
                                 }
                             }
@@ -1915,7 +1915,7 @@ namespace WB2FSupportTool
             {
                 if (mask[i])
                 {
-                    bool singleOperation = true;
+                    bool canMerge = true;
                     switch (i)
                     {
                         case 0x0B80:
@@ -1931,10 +1931,10 @@ namespace WB2FSupportTool
                         case 0x2109:
                         case 0x210A:
                         case 0x210B:
-                            singleOperation = false;
+                            canMerge = false;
                             break;
                     }
-                    if (!singleOperation)
+                    if (!canMerge)
                     {
                         if (bAddrArray)
                         {
@@ -1995,9 +1995,9 @@ namespace WB2FSupportTool
             }
             int idx = -1;
             int cnt = 0;
-            foreach (sCommandParam label in this.listScommandParam)
+            foreach (sCommandParam param in this.listScommandParam)
             {
-                if (label.addr == 0x0302)       // prefix
+                if (param.addr == 0x0302)       // prefix
                 {
                     idx = cnt;
                     break;
@@ -2010,9 +2010,9 @@ namespace WB2FSupportTool
             {
                 int idx2 = -1;
                 cnt = 0;
-                foreach (sCommandParam label in this.listScommandParam)
+                foreach (sCommandParam param in this.listScommandParam)
                 {
-                    if (label.addr == addr)             // block encoding, image sensor sequence
+                    if (param.addr == addr)             // block encoding, image sensor sequence
                     {
                         idx2 = cnt;
                         break;
@@ -2038,9 +2038,9 @@ namespace WB2FSupportTool
             {
                 int idx2 = -1;
                 cnt = 0;
-                foreach (sCommandParam label in this.listScommandParam)
+                foreach (sCommandParam param in this.listScommandParam)
                 {
-                    if (label.addr == addr)     // block encoding, image sensor sequence
+                    if (param.addr == addr)     // block encoding, image sensor sequence
                     {
                         idx2 = cnt;
                         break;
@@ -2527,8 +2527,8 @@ namespace WB2FSupportTool
         }
         int hexconv(byte b, int shift)
         {
-            if (0x30 <= b && b <= 0x39) return (int)(b - 0x30) << shift;
-            return (int)(b - 0x41 + 10) << shift;
+            if (0x30 <= b && b <= 0x39) return (b - 0x30) << shift;
+            return (b - 0x41 + 10) << shift;
         }
 
         bool sIDECcmdCheck()
