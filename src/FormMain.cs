@@ -60,7 +60,7 @@ namespace WB2FSupportTool
             cmbTable.SelectedIndex = 0;
             cmbTable.SelectedIndexChanged += new EventHandler(cmbTable_SelectedIndexChanged);
             hexPrefix.SetData(new byte[] { 0x5E, 0, 0, 0 });
-            hexSuffix.SetData(new byte[] { 0x0D, 0x0A, 0, 0 });
+            hexSuffix.SetData(new byte[] { Scanner.CODE_CR, Scanner.CODE_LF, 0, 0 });
 
             ucToolGrid.Init((int)UiID.BTN_SET_SETTING, false, new int[] { 1 }, new int[] { 20000 },
                 Program.FindSentenceString(UiID.TBL_SETTING_DEVICE),

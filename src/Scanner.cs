@@ -347,10 +347,10 @@ namespace WB2FSupportTool
                 return idata;
             }
             // bUsbType is set only when the configured port name contains "USB" and
-            // Program.PortType() returns 0. It decides whether EXFIN closes and reopens the link.
+            // Program.PortType() is serial. It decides whether EXFIN closes and reopens the link.
             if (Program.toolSettingData.GetStringData(10019).IndexOf("USB") >= 0)
             {
-                if (Program.PortType() == 0)
+                if (Program.PortType() == (int)Const.PORTTYPE.SERIAL)
                 {
                     this.bUsbType = true;
                 }
@@ -646,16 +646,16 @@ namespace WB2FSupportTool
         public void SerialPBootModeStart()
         {
             bBootLoaderMode = true;
-            SerialSendByteBuffer(new byte[] { 0x5E, 0x69, 0x6E, 0x66, 0x6F, 0x0D, 0x0A});
+            SerialSendByteBuffer(new byte[] { 0x5E, 0x69, 0x6E, 0x66, 0x6F, CODE_CR, CODE_LF});
         }
         /// <summary>
-        /// Reopening is done with port type 0.
+        /// Reopening is done over serial.
         /// </summary>
         public void SerialPBootModeEnd()
         {
             PortClose();
             bBootLoaderMode = false;
-            PortOpen(0);
+            PortOpen((int)Const.PORTTYPE.SERIAL);
         }
 
         /// <summary>
@@ -1222,7 +1222,7 @@ namespace WB2FSupportTool
         public void SerialPrefixSuffixChecksumInit()
         {
             byte[] pre = new byte[] { 0x5E, 0x00, 0x00, 0x00 };
-            byte[] suf = new byte[] { 0x0D, 0x0A, 0x00, 0x00 };
+            byte[] suf = new byte[] { CODE_CR, CODE_LF, 0x00, 0x00 };
             Monitor.Enter(sendq);
             Program.toolSettingData.SetByteData(10006, pre);
             iPrefixSize = 1;
@@ -2657,7 +2657,7 @@ namespace WB2FSupportTool
         {
             Program.toolSettingData.SetIntData(10008, 0);
             byte[] pre = new byte[] { 0x5E, 0x00, 0x00, 0x00 };
-            byte[] suf = new byte[] { 0x0D, 0x0A, 0x00, 0x00 };
+            byte[] suf = new byte[] { CODE_CR, CODE_LF, 0x00, 0x00 };
             Program.toolSettingData.SetByteData(10006, pre);
             Program.toolSettingData.SetByteData(10007, suf);
             PrefixChange();
@@ -2796,11 +2796,11 @@ namespace WB2FSupportTool
                     }
                     else if (type == 1)
                     {
-                        opre[0] = (byte)'\x2';
+                        opre[0] = CODE_STX;
                         opre[1] = 0;
                         opre[2] = 0;
                         opre[3] = 0;
-                        osuf[0] = (byte)'\x3';
+                        osuf[0] = CODE_ETX;
                         osuf[1] = 0;
                         osuf[2] = 0;
                         osuf[3] = 0;

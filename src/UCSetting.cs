@@ -322,10 +322,10 @@ namespace WB2FSupportTool
         {
             if (bSending)
             {
-                // Once the values have gone out, command 14 is sent and SaveOK is awaited before
+                // Once the values have gone out, TSNV is sent and SaveOK is awaited before
                 // the user is told that loading is done.
                 Program.GetMainForm().ReadComplete();   //通知を終了する
-                Program.SendCommand(14, true);
+                Program.SendCommand((int)Const.CMD.TSNV, true);
                 bWaitSaveOK = true;
                 bSending = false;
             }

@@ -145,17 +145,17 @@ namespace WB2FSupportTool {
             int spn = Program.toolSettingData.GetIntData(11001);
             int scantype = Program.toolSettingData.GetIntData(11004);
             int spncomm;
-            // Scan type 1 picks command 35 and 2 picks 36. Anything else, including an unset
-            // value, falls back to 34.
+            // Scan type 1 picks SSIMAGE2 and 2 picks SSIMAGE3. Anything else, including an unset
+            // value, falls back to SSIMAGE1.
             switch (scantype) {
                 case 1:
-                    spncomm = 35;
+                    spncomm = (int)Const.CMD.SSIMAGE2;
                     break;
                 case 2:
-                    spncomm = 36;
+                    spncomm = (int)Const.CMD.SSIMAGE3;
                     break;
                 default:
-                    spncomm = 34;
+                    spncomm = (int)Const.CMD.SSIMAGE1;
                     break;
             }
 
@@ -168,12 +168,12 @@ namespace WB2FSupportTool {
             }
             else {
                 // DivaSpn is assigned before the three sends, so it already holds the rounded
-                // value when command 38 is queued.
+                // value when IGDIVA is queued.
                 Program.GetMainForm().DivaSpn = (uint)spn;
 
-                Program.SendCommand(38, true);  // 設定 
+                Program.SendCommand((int)Const.CMD.IGDIVA, true);  // 設定 
                 Program.SendCommand(spncomm, true);     // 認識
-                Program.SendCommand(37, true);      // 撮像
+                Program.SendCommand((int)Const.CMD.IGDIVA2, true);      // 撮像
             }
         }
 
@@ -185,9 +185,9 @@ namespace WB2FSupportTool {
                 return;
             }
             // Opens the viewer at once when setting 10713 is 0, IsMagageSelected is true, or the
-            // port type is not 0. Otherwise a mode command goes first.
+            // port type is not serial. Otherwise a mode command goes first.
             if ((Program.toolSettingData.GetIntData(10713) == 0) || Program.GetMainForm().IsMagageSelected() ||
-                Program.GetPortType() != 0) {
+                Program.GetPortType() != (int)Const.PORTTYPE.SERIAL) {
                 FormImageView fiv= new FormImageView();
                 fiv.SetImage(LastImagePath);
                 fiv.ShowDialog();
@@ -203,11 +203,11 @@ namespace WB2FSupportTool {
                 monimage = null;
                 if (Program.toolSettingData.GetIntData(10714) == 0) {
                     //スーパーバイザモード解除
-                    Program.SendCommand(27, true);
+                    Program.SendCommand((int)Const.CMD.SIMAGE2, true);
                 }
                 else {
                     //エクスパートへ移行
-                    Program.SendCommand(29, true);
+                    Program.SendCommand((int)Const.CMD.GIMAGE, true);
                 }
             }
         }
@@ -272,10 +272,10 @@ namespace WB2FSupportTool {
                     // selecttable at -1 the command goes out without an operand.
                     string op = string.Format(" {0:00}", selecttable);
                     byte[] bArr = Encoding.GetEncoding("Shift_JIS").GetBytes(op);
-                    result = Program.SendCommand(52, bArr, queue);
+                    result = Program.SendCommand((int)Const.CMD.SHOT, bArr, queue);
                 }
                 else {
-                   result = Program.SendCommand(52, queue);
+                   result = Program.SendCommand((int)Const.CMD.SHOT, queue);
                 }
                 if (!queue ) {
                     return;
@@ -377,7 +377,7 @@ namespace WB2FSupportTool {
             // Same as the viewer path, but gated by settings 10715 and 10704 instead of 10713 and
             // 10714.
             if ((Program.toolSettingData.GetIntData(10715) == 0) || 
-                Program.GetPortType() != 0) {
+                Program.GetPortType() != (int)Const.PORTTYPE.SERIAL) {
                 save_image();
             }
             else {
@@ -388,17 +388,17 @@ namespace WB2FSupportTool {
 
                 if (Program.toolSettingData.GetIntData(10704) == 0) {
                     //スーパーバイザモード解除
-                    Program.SendCommand(27, true);
+                    Program.SendCommand((int)Const.CMD.SIMAGE2, true);
                 }
                 else {
                     //エクスパートへ移行
-                    Program.SendCommand(29, true);
+                    Program.SendCommand((int)Const.CMD.GIMAGE, true);
                 }
             }
         }
 
         private void button5_Click(object sender, EventArgs e) {
-            Program.SendCommand(75, false);
+            Program.SendCommand((int)Const.CMD.STORE, false);
         }
 
         private void button4_Click(object sender, EventArgs e) {
