@@ -35,10 +35,10 @@ namespace WB2FSupportTool
                             };
             Program.initControls(uitbl);
 
-            int[] commands = { 100000 };
-            int[] mask = { 333204 };
+            int[] ids = { 100000 };
+            int[] ide = { 333204 };
 
-            ucSettingGrid1.Init((int)UiID.BTN_SET_SETTING, false, commands, mask,
+            ucSettingGrid1.Init((int)UiID.BTN_SET_SETTING, false, ids, ide,
                 Program.FindSentenceString(UiID.TBL_SETTING_DEVICE),
                 Program.FindSentenceString(UiID.TBL_SETTING_DEVICE_SETTINGING),
                 new string[] { Program.FindSentenceString(UiID.TBL_SETTING_DEVICE_SETTINGEND) },

@@ -704,7 +704,7 @@ namespace WB2FSupportTool
         {
             // Rows start just below the header, at panel2's height as it is on entry, and each
             // visible row adds m_vstride.
-            int stride = this.panel2.Size.Height;
+            int ypos = this.panel2.Size.Height;
             int idxmax = uiDataList[0].Count();
 
 
@@ -746,11 +746,11 @@ namespace WB2FSupportTool
                     int orgpos = 0;
                     if (d.sbtn != null)
                     {
-                        d.sbtn.Location = new Point(0, stride);
+                        d.sbtn.Location = new Point(0, ypos);
                     }
                     if (d.ebtn != null)
                     {
-                        d.ebtn.Location = new Point(0, stride);
+                        d.ebtn.Location = new Point(0, ypos);
                     }
 
                     // Heading text starts to the right of the 20-pixel fold button.
@@ -759,7 +759,7 @@ namespace WB2FSupportTool
                         orgpos = d.sbtn.Size.Width;
                     }
 
-                    d.labelA.Location = new Point(orgpos, stride);
+                    d.labelA.Location = new Point(orgpos, ypos);
                     // A heading label spans the whole row; an item's labelA covers only the
                     // address column.
                     if (d.info._hierarchy == 0)
@@ -774,7 +774,7 @@ namespace WB2FSupportTool
                 if (d.labelS != null)
                 {
                     d.labelS.Size = new Size(m_arthsize - 1, m_vstride - 1);
-                    d.labelS.Location = new Point(m_addrhsize, stride);
+                    d.labelS.Location = new Point(m_addrhsize, ypos);
                 }
                 // Each column's value cell for row i sits at the same y as column 0's row i.
                 for (int col = 0; col < uiDataList.Count(); col++)
@@ -783,15 +783,15 @@ namespace WB2FSupportTool
                     if (d.label != null)
                     {
                         d.label.Size = new Size(m_hstride - 1, m_vstride - 1);
-                        d.label.Location = new Point(m_addrhsize + m_arthsize + col * m_hstride, stride);
+                        d.label.Location = new Point(m_addrhsize + m_arthsize + col * m_hstride, ypos);
                     }
                     if (d.panel != null)
                     {
                         d.panel.Size = new Size(m_hstride - 1, m_vstride - 1);
-                        d.panel.Location = new Point(m_addrhsize + m_arthsize + col * m_hstride, stride);
+                        d.panel.Location = new Point(m_addrhsize + m_arthsize + col * m_hstride, ypos);
                     }
                 }
-                stride += m_vstride;
+                ypos += m_vstride;
             }
 
 
