@@ -11,7 +11,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Jobs 8, 9 and 10: capture (single, continuous, divided), the panel's buttons, decode area.
+    /// Capture (single, continuous, divided), the panel's buttons, decode area.
     /// </summary>
     public class ImageTests : AppTest
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Jobs 1, 4, 5, 15, 16: connect, read all settings, write the changed ones, monitor, cancel.
+    /// Connect, read all settings, write the changed ones, monitor, cancel.
     /// </summary>
     public class LinkTests : AppTest
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Job 17: the images stored in the device, on the Manage page.
+    /// The images stored in the device, on the Manage page.
     /// </summary>
     public class ManageTests : AppTest
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Jobs 11-14: Read page, Tune log, SUP streams, any command from the Command page.
+    /// Read page, Tune log, SUP streams, any command from the Command page.
     /// </summary>
     public class ResultTests : AppTest
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Jobs 6 and 7: settings to a CSV file and a CSV file into the device (Setting page buttons).
+    /// Settings to a CSV file and a CSV file into the device (Setting page buttons).
     /// </summary>
     public class SettingCsvTests : AppTest
     {

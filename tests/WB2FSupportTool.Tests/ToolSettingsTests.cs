@@ -8,7 +8,7 @@ using Xunit;
 namespace WB2FSupportTool.Tests
 {
     /// <summary>
-    /// Job 3: the Tool page (grid, Save, Default) and the tables it rests on.
+    /// The Tool page (grid, Save, Default) and the tables it rests on.
     /// </summary>
     public class ToolSettingsTests : AppTest
     {
@@ -20,7 +20,7 @@ namespace WB2FSupportTool.Tests
             {
                 App.Ui(delegate
                 {
-                    Program.toolSettingData.SetIntData(10001, 0);
+                    Program.toolSettingData.SetIntData(10001, (int)Const.PORTTYPE.SERIAL);
                     F.UpdateToolSetting();
                     F.tabLeft.SelectedTab = F.tabTool;
                     F.ucToolGrid.SetListSel(10001, 1);
