@@ -1012,8 +1012,7 @@ namespace WB2FSupportTool
                 buf[buflen++] = hexchar(addr, 0);
                 buf[buflen++] = 0x78;
 
-                SendCmdT send = MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum);
-                SendCommand(send);
+                SendCommand(MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum));
             }
         }
         /// <summary>
@@ -1040,8 +1039,7 @@ namespace WB2FSupportTool
                 buf[buflen++] = hexchar(len, 4);
                 buf[buflen++] = hexchar(len, 0);
 
-                SendCmdT send = MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum);
-                SendCommand(send);
+                SendCommand(MakeSendCommand((int)Const.CMD.GCMD, true, true, buf, bchecksum));
             }
         }
         public void SerialScommandSend(UInt16 addr, byte data)
@@ -1064,8 +1062,7 @@ namespace WB2FSupportTool
                 buf[buflen++] = hexchar(data, 4);
                 buf[buflen++] = hexchar(data, 0);
 
-                SendCmdT send = MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum);
-                SendCommand(send);
+                SendCommand(MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum));
             }
         }
         /// <summary>
@@ -1097,8 +1094,7 @@ namespace WB2FSupportTool
                     buf[buflen++] = hexchar(data[i], 4);
                     buf[buflen++] = hexchar(data[i], 0);
                 }
-                SendCmdT send = MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum);
-                SendCommand(send);
+                SendCommand(MakeSendCommand((int)Const.CMD.SCMD, true, true, buf, bchecksum));
             }
         }
         /// <summary>
@@ -1108,8 +1104,7 @@ namespace WB2FSupportTool
         /// </summary>
         private void SendScanner(bool retry = false)
         {
-            int id = currentCmd.id;
-            switch (id)
+            switch (currentCmd.id)
             {
                 case (int)Const.CMD.SIMAGE:
                     m_isbmp = false;
@@ -1328,8 +1323,7 @@ namespace WB2FSupportTool
                         return result;
                     }
                 }
-                int cmdid = currentCmd.id;
-                switch (cmdid)
+                switch (currentCmd.id)
                 {
                     case (int)Const.CMD.COMGET:
                         {
@@ -1511,8 +1505,7 @@ namespace WB2FSupportTool
             }
             else
             {
-                int cmdid = currentCmd.id;
-                switch (cmdid)
+                switch (currentCmd.id)
                 {
                     case (int)Const.CMD.READ:
                     case (int)Const.CMD.READ2:
@@ -1809,8 +1802,7 @@ namespace WB2FSupportTool
                         else if (msecSend >= currentCmd.timeout)
                         {
                             Trace.WriteLine("***CMD timeout\r\n");
-                            int id = currentCmd.id;
-                            switch (id)
+                            switch (currentCmd.id)
                             {
                                 case (int)Const.CMD.SSIMAGE:
                                 case (int)Const.CMD.SSIMAGE1:
@@ -2132,8 +2124,7 @@ namespace WB2FSupportTool
         /// </summary>
         private void RecvOK(int arg)
         {
-            int cmdid = currentCmd.id;
-            switch(cmdid)
+            switch(currentCmd.id)
             {
                 case (int)Const.CMD.SCMD:
                     // A write to a framing address changes how the device frames its replies, so
@@ -2323,8 +2314,7 @@ namespace WB2FSupportTool
                 }
                 else
                 {
-                    int id = currentCmd.id;
-                    switch(id)
+                    switch(currentCmd.id)
                     {
                         case (int)Const.CMD.DIRT:
                         case (int)Const.CMD.DIRP:
@@ -3077,8 +3067,7 @@ namespace WB2FSupportTool
                     }
                 }
             }
-            byte[] dat = ComgetParse(buf);
-            return dat;
+            return ComgetParse(buf);
         }
         /// <summary>
         /// Like ComgetcTest, but sends "ver" and waits twice as long for the first byte at 600
@@ -3152,8 +3141,7 @@ namespace WB2FSupportTool
                     }
                 }
             }
-            byte[] dat = Program.VerParse(buf);
-            return dat;
+            return Program.VerParse(buf);
         }
 
         /// <summary>

@@ -232,8 +232,7 @@ namespace WB2FSupportTool {
                 if ( !Program.IsReceived() ) {
                     if ( Program.GetMainForm().IsTuneSelected() ||
                         Program.GetMainForm().IsReadSelected()) {
-                        string strMsg = Program.FindSentenceString(700000018);
-                        CenterMessageBox.Show(Program.GetMainForm(), strMsg);
+                        CenterMessageBox.Show(Program.GetMainForm(), Program.FindSentenceString(700000018));
                         checkBox1.Checked = false;
 
                         return;
@@ -870,8 +869,7 @@ namespace WB2FSupportTool {
                 int h2 = pictureBox1.Height;
                 int x = imagewidth * mousepos.X / pictureBox1.Width;
                 int y = imageheight * mousepos.Y / pictureBox1.Height;
-                string str = string.Format("({0}, {1})", x, y);
-                this.label2.Text = str;
+                this.label2.Text = string.Format("({0}, {1})", x, y);
             }
             if (continuemode) {
                 return;
